@@ -26,7 +26,13 @@ namespace Kentor.AuthServices.Owin
 {
     using System;
     using System.Collections.Generic;
+    using System.IO;
+    using System.IO.Compression;
     using System.Linq;
+    using System.Security.Cryptography;
+    using System.Security.Cryptography.X509Certificates;
+    using System.Security.Cryptography.Xml;
+    using System.Text;
     using System.Threading.Tasks;
     using System.Xml;
     using System.Xml.Linq;
@@ -104,6 +110,10 @@ namespace Kentor.AuthServices.Owin
                     result = Metadata(context.Request);
                     options.Notifications.MetadataCommandResultCreated(result);
                 }
+                else if (command.Equals("SignIn", StringComparison.OrdinalIgnoreCase))
+                {
+                    result = SignIn(context);
+                }
                 else
                 {
                     await Next.Invoke(context);
@@ -133,6 +143,52 @@ namespace Kentor.AuthServices.Owin
         {
             Uri publicOrigin = options.SPOptions.PublicOrigin ?? new Uri(request.Uri.GetLeftPart(UriPartial.Authority) + request.PathBase + "/");
             return publicOrigin.AbsoluteUri.TrimEnd('/') + options.SPOptions.ModulePath;
+        }
+
+        /// <summary>
+        /// Sends the user to the IdP with an AuthnRequest over the HTTP-Redirect binding, signed as the
+        /// options and the IdP want. The request's ID and return URL are kept in the cookie Kentor.{RelayState}.
+        /// </summary>
+        private CommandResult SignIn(IOwinContext context)
+        {
+            var spOptions = options.SPOptions;
+            IdentityProvider idp = options.IdentityProviders.First();
+            string destination = idp.SingleSignOnServiceUrl?.AbsoluteUri ?? throw new InvalidOperationException("The IdP has no Single Sign On Service URL.");
+            string id = "id" + Guid.NewGuid().ToString("N");
+            XNamespace samlp = Saml2Namespaces.Protocol, saml = Saml2Namespaces.Assertion;
+            var authnRequest = new XElement(
+                samlp + "AuthnRequest",
+                new XAttribute(XNamespace.Xmlns + "samlp", samlp.NamespaceName),
+                new XAttribute(XNamespace.Xmlns + "saml", saml.NamespaceName),
+                new XAttribute("ID", id),
+                new XAttribute("Version", "2.0"),
+                new XAttribute("IssueInstant", XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc)),
+                new XAttribute("Destination", destination),
+                new XAttribute("AssertionConsumerServiceURL", ModuleUrl(context.Request) + "/Acs"),
+                new XAttribute("ProtocolBinding", Saml2Namespaces.PostBinding),
+                new XElement(saml + "Issuer", spOptions.EntityId.Id));
+            byte[] xml = Encoding.UTF8.GetBytes(authnRequest.ToString(SaveOptions.DisableFormatting));
+            var deflated = new MemoryStream();
+            using (var deflate = new DeflateStream(deflated, CompressionMode.Compress))
+            {
+                deflate.Write(xml, 0, xml.Length);
+            }
+
+            string relayState = Guid.NewGuid().ToString("N");
+            string query = "SAMLRequest=" + Uri.EscapeDataString(Convert.ToBase64String(deflated.ToArray())) + "&RelayState=" + relayState;
+            var behavior = spOptions.AuthenticateRequestSigningBehavior;
+            if (behavior == SigningBehavior.Always || (behavior == SigningBehavior.IfIdpWantAuthnRequestsSigned && idp.WantAuthnRequestsSigned))
+            {
+                X509Certificate2 certificate = spOptions.ServiceCertificates.FirstOrDefault()
+                    ?? throw new InvalidOperationException("The AuthnRequest must be signed, but the SP has no service certificate.");
+                query += "&SigAlg=" + Uri.EscapeDataString(SignedXml.XmlDsigRSASHA256Url);
+                byte[] signature = certificate.GetRSAPrivateKey().SignData(Encoding.ASCII.GetBytes(query), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                query += "&Signature=" + Uri.EscapeDataString(Convert.ToBase64String(signature));
+            }
+
+            context.Request.Query.TryGetValue("ReturnUrl", out string returnUrl);
+            context.Response.Cookies.Append("Kentor." + relayState, id + "\n" + returnUrl, new CookieOptions { HttpOnly = true, Path = "/" });
+            return new CommandResult { Location = destination + (destination.Contains("?") ? "&" : "?") + query };
         }
 
         /// <summary>The SP's SAML 2.0 metadata, which an administrator hands to the IdP.</summary>

@@ -32,12 +32,14 @@ namespace Tests
             engine = Engine.Start(new Dictionary<Type, object>
             {
                 [typeof(ILoggingService)] = Log,
-                [typeof(IApplicationInfoService)] = new ApplicationInfo { SigningCertificate = SpCertificate, MaintainerEmailAddress = "admin@example.com" },
+                [typeof(IApplicationInfoService)] = ApplicationInfo,
                 [typeof(IFederatedAuthenticationService)] = new FederatedAuthenticationService { AuthenticationBridgeUri = new Uri(BaseUrl) },
             });
         }
 
         public string BaseUrl { get; }
+
+        public ApplicationInfo ApplicationInfo { get; } = new ApplicationInfo { SigningCertificate = SpCertificate, MaintainerEmailAddress = "admin@example.com" };
 
         public ConsoleLoggingService Log { get; } = new ConsoleLoggingService();
 
