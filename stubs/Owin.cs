@@ -170,7 +170,8 @@ namespace Microsoft.Owin
     {
         public bool HttpOnly { get; set; }
 
-        public string Path { get; set; }
+        /// <summary>The path that the cookie is sent to; "/", the whole site, by default.</summary>
+        public string Path { get; set; } = "/";
     }
 
     /// <summary>Writes the Set-Cookie headers of a response.</summary>

@@ -70,6 +70,7 @@ namespace Tests
         public TestHost Serve(params FederatedAuthenticationProvider[] providers)
         {
             var package = new Saml2AuthBridgeProtocolsPackage();
+            package.OnLoaded();
             server = WebApp.Start(BaseUrl, app =>
             {
                 app.Use(async (context, next) =>
