@@ -96,10 +96,11 @@ namespace Dundas.BI
 
         private void Write(string level, string message)
         {
+            string entry = level + ": " + message;
             lock (Entries)
             {
-                Entries.Add(level + ": " + message);
-                Console.WriteLine(level + ": " + message);
+                Entries.Add(entry);
+                Console.WriteLine(entry);
             }
         }
     }

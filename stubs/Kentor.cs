@@ -1,5 +1,5 @@
 // Small working replacement for Kentor AuthServices, which no registry here serves: own code, written
-// from the plug-in's calls. An OWIN middleware answers the SP's metadata, sign-in and assertion consumer.
+// from the plug-in's calls.
 namespace Kentor.AuthServices
 {
     using System;
@@ -371,9 +371,10 @@ namespace Kentor.AuthServices.Owin
             Require(IsValidlySigned(response, idp, ns) || IsValidlySigned(assertion, idp, ns), "Neither the response nor the assertion is signed.");
             Require(Text(assertion, "saml:Issuer") == issuer && (Text(response, "saml:Issuer") ?? issuer) == issuer, "The response was not issued by " + issuer + ".");
 
-            // Five minutes' skew.
-            DateTime Condition(string name) => XmlConvert.ToDateTime(Text(assertion, "saml:Conditions/@" + name) ?? "2000-01-01T00:00:00Z", XmlDateTimeSerializationMode.Utc);
-            Require(Condition("NotBefore").AddMinutes(-5) <= DateTime.UtcNow && (Text(assertion, "saml:Conditions/@NotOnOrAfter") == null || DateTime.UtcNow < Condition("NotOnOrAfter").AddMinutes(5)), "The assertion is not valid now.");
+            // Each time that is given holds, with five minutes' skew.
+            string notBefore = Text(assertion, "saml:Conditions/@NotBefore"), notOnOrAfter = Text(assertion, "saml:Conditions/@NotOnOrAfter");
+            DateTime Skewed(string time, int minutes) => XmlConvert.ToDateTime(time, XmlDateTimeSerializationMode.Utc).AddMinutes(minutes);
+            Require((notBefore == null || Skewed(notBefore, -5) <= DateTime.UtcNow) && (notOnOrAfter == null || DateTime.UtcNow < Skewed(notOnOrAfter, 5)), "The assertion is not valid now.");
             var audienceRestriction = options.SPOptions.SystemIdentityModelIdentityConfiguration.AudienceRestriction;
             Require(
                 audienceRestriction.AudienceMode != AudienceUriMode.Always || assertion.SelectNodes("saml:Conditions/saml:AudienceRestriction/saml:Audience", ns).Cast<XmlNode>()

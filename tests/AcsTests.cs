@@ -46,9 +46,10 @@ namespace Tests
             {
                 var signIn = await SignInTests.SignIn(host, "corp");
                 var query = SignInTests.Query(signIn);
-                string requestId = System.Text.RegularExpressions.Regex.Match(Uri.UnescapeDataString(signIn.Headers.GetValues("Set-Cookie").Single()), "=(id\\w+)").Groups[1].Value;
+                string cookie = signIn.Headers.GetValues("Set-Cookie").Single();
+                string requestId = System.Text.RegularExpressions.Regex.Match(Uri.UnescapeDataString(cookie), "=(id\\w+)").Groups[1].Value;
 
-                var response = await PostResponse(host, "corp", SignedResponse(host.BaseUrl, inResponseTo: requestId), query["RelayState"], signIn.Headers.GetValues("Set-Cookie").Single().Split(';')[0]);
+                var response = await PostResponse(host, "corp", SignedResponse(host.BaseUrl, inResponseTo: requestId), query["RelayState"], cookie.Split(';')[0]);
 
                 Assert.Equal((HttpStatusCode)303, response.StatusCode);
                 Assert.Equal("/AuthBridge/Auth/ExternalAuth", response.Headers.Location.OriginalString);
